@@ -524,12 +524,12 @@ namespace Tortetix.Windows.Core {
         /// Binding to port 0 lets the OS choose a free loopback port, which is read back and
         /// released at once.
         /// </summary>
-        private static int FreePort() { TcpListener listener = new TcpListener(IPAddress.Loopback, 0); try { listener.Start(); return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); } }
+        internal static int FreePort() { TcpListener listener = new TcpListener(IPAddress.Loopback, 0); try { listener.Start(); return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); } }
         /// <summary>
         /// 32 random bytes become a 44-character Base64 string, used as the API bearer token and
         /// the proxy password.
         /// </summary>
-        private static string RandomSecret() { byte[] bytes = new byte[32]; using (RandomNumberGenerator random = RandomNumberGenerator.Create()) { random.GetBytes(bytes); } return Convert.ToBase64String(bytes); }
+        internal static string RandomSecret() { byte[] bytes = new byte[32]; using (RandomNumberGenerator random = RandomNumberGenerator.Create()) { random.GetBytes(bytes); } return Convert.ToBase64String(bytes); }
         private static void RequestCancellation(Session current) {
             if (current == null) { return; }
             // Set outside the lock so that every reader sees the stop at once, even before the
