@@ -77,17 +77,18 @@ namespace Tortetix.Stubs.SingBox
                 return 1;
             }
             new Thread(ReportTraffic) { IsBackground = true }.Start();
-            WaitHandle[] stops = { Stop };
             // Under Mono without a terminal, Console.CancelKeyPress is not raised; Mono.Posix's
-            // UnixSignal, looked up at run time, reports SIGINT instead.
+            // UnixSignal, looked up at run time, reports SIGINT instead. It has no OS handle, so
+            // only its own WaitOne can wait on it.
             Type signal = Type.GetType("Mono.Unix.UnixSignal, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
             if (signal != null)
             {
                 Type signum = Type.GetType("Mono.Unix.Native.Signum, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
-                stops = new[] { Stop, (WaitHandle)Activator.CreateInstance(signal, Enum.Parse(signum, "SIGINT")) };
+                var interrupt = (WaitHandle)Activator.CreateInstance(signal, Enum.Parse(signum, "SIGINT"));
+                new Thread(() => { interrupt.WaitOne(); Stop.Set(); }) { IsBackground = true }.Start();
             }
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; Stop.Set(); };
-            WaitHandle.WaitAny(stops);
+            Stop.WaitOne();
             foreach (TcpListener listener in listeners) listener.Stop();
             if (log != null) log.Dispose();
             return 0;
