@@ -76,7 +76,6 @@ namespace Tortetix.Stubs.SingBox
                 Log("ERROR", "start service: " + ex.Message);
                 return 1;
             }
-            new Thread(ReportTraffic) { IsBackground = true }.Start();
             // Under Mono without a terminal, Console.CancelKeyPress is not raised; Mono.Posix's
             // UnixSignal, looked up at run time, reports SIGINT instead. It has no OS handle, so
             // only its own WaitOne can wait on it.
@@ -191,24 +190,9 @@ namespace Tortetix.Stubs.SingBox
                 await Reply(stream, "404 Not Found", "{\"message\":\"Resource not found\"}");
         }
 
-        private static readonly List<Action<long, long>> TrafficListeners = new List<Action<long, long>>();
-
-        private static void ReportTraffic()
-        {
-            long lastUp = 0, lastDown = 0;
-            while (!Stop.WaitOne(1000))
-            {
-                long up = Interlocked.Read(ref uploadTotal), down = Interlocked.Read(ref downloadTotal);
-                Action<long, long>[] targets;
-                lock (TrafficListeners) targets = TrafficListeners.ToArray();
-                foreach (var target in targets) target(up - lastUp, down - lastDown);
-                lastUp = up; lastDown = down;
-            }
-        }
-
         /// <summary>
-        /// Answers the WebSocket handshake and sends one unmasked text frame a second; frames from
-        /// the client are read and dropped until it closes.
+        /// Answers the WebSocket handshake and sends one unmasked text frame a second with the bytes
+        /// relayed since the last one; frames from the client are read and dropped until it closes.
         /// </summary>
         private static async Task StreamTraffic(NetworkStream stream, string key)
         {
@@ -216,29 +200,21 @@ namespace Tortetix.Stubs.SingBox
             using (SHA1 sha = SHA1.Create())
                 accept = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
             await Write(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
-            var closed = new TaskCompletionSource<bool>();
-            var samples = new System.Collections.Concurrent.BlockingCollection<string>();
-            Action<long, long> listener = (up, down) => samples.Add("{\"up\":" + up + ",\"down\":" + down + "}");
-            lock (TrafficListeners) TrafficListeners.Add(listener);
-            try
+            Task closed = Task.Run(async () =>
             {
-                var reader = Task.Run(async () =>
-                {
-                    byte[] buffer = new byte[1024];
-                    try { while (await stream.ReadAsync(buffer, 0, buffer.Length) > 0 && (buffer[0] & 0x0F) != 0x8) { } }
-                    catch (Exception) { }
-                    closed.TrySetResult(true);
-                });
-                while (!closed.Task.IsCompleted)
-                {
-                    string sample;
-                    if (!samples.TryTake(out sample, 200)) continue;
-                    byte[] payload = Encoding.UTF8.GetBytes(sample);
-                    byte[] frame = new byte[] { 0x81, (byte)payload.Length }.Concat(payload).ToArray();
-                    await stream.WriteAsync(frame, 0, frame.Length);
-                }
+                byte[] buffer = new byte[1024];
+                try { while (await stream.ReadAsync(buffer, 0, buffer.Length) > 0 && (buffer[0] & 0x0F) != 0x8) { } }
+                catch (Exception) { }
+            });
+            long lastUp = Interlocked.Read(ref uploadTotal), lastDown = Interlocked.Read(ref downloadTotal);
+            while (await Task.WhenAny(closed, Task.Delay(1000)) != closed)
+            {
+                long up = Interlocked.Read(ref uploadTotal), down = Interlocked.Read(ref downloadTotal);
+                byte[] payload = Encoding.UTF8.GetBytes("{\"up\":" + (up - lastUp) + ",\"down\":" + (down - lastDown) + "}");
+                byte[] frame = new byte[] { 0x81, (byte)payload.Length }.Concat(payload).ToArray();
+                await stream.WriteAsync(frame, 0, frame.Length);
+                lastUp = up; lastDown = down;
             }
-            finally { lock (TrafficListeners) TrafficListeners.Remove(listener); }
         }
 
         private static async Task ServeProxy(TcpClient client, List<string> users)
