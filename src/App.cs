@@ -47,8 +47,12 @@ namespace Tortetix.Windows
                 return;
             }
             // Created without ownership and kept open until OnExit, so the named mutex exists for
-            // as long as the app runs.
-            installerGuard = new Mutex(false, @"Global\TORTETIX.Application.Active");
+            // as long as the app runs. Every user may open it, so another user's copy started in
+            // another session can hold it too instead of being denied.
+            var guardSecurity = new MutexSecurity();
+            guardSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow));
+            installerGuard = new Mutex(false, @"Global\TORTETIX.Application.Active", out _, guardSecurity);
             if (SetupIsRunning())
             {
                 MessageBox.Show("Завершите установку или удаление TORTETIX, затем откройте приложение.", "TORTETIX");
