@@ -6,7 +6,6 @@
  * asynchronously before the window really closes. OnExit disposes the model and releases or closes
  * both mutexes.
  */
-using Tortetix.Windows.Core;
 using Tortetix.Windows.Views;
 using System;
 using System.ComponentModel;

@@ -13,7 +13,6 @@ using System.Text;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Net.Http;
 using System.Web.Script.Serialization;
 
 namespace Tortetix.Windows.Core

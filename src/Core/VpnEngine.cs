@@ -21,7 +21,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
